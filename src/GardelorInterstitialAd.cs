@@ -20,6 +20,7 @@ using System.Diagnostics;
 using System.Windows.Input;
 using System.Windows.Controls.Primitives;
 using Microsoft.Phone.Tasks;
+using Microsoft.Phone.Controls;
 using System.IO;
 
 namespace MISANIX
@@ -522,6 +523,35 @@ namespace MISANIX
     public void setLandscape()
     {
       gardelorAd.Portrait = false;
+    }
+
+    /// <summary>
+    /// Saves the fetched image and a page that shows it in isolated storage, points a new, still
+    /// collapsed AdViewer at that page and opens it in the popup.
+    /// </summary>
+    public void PreloadInterstitial()
+    {
+      IsolatedStorageFile appStorage = IsolatedStorageFile.GetUserStoreForApplication();
+      string extension = gardelorAd.ContentType.Substring(gardelorAd.ContentType.IndexOf('/') + 1).Split(';')[0].Trim();
+      string imageName = "adImage" + (++Globals.adImageCount) + "." + extension;
+      gardelorAd.returnStream.Position = 0;
+      using (IsolatedStorageFileStream imageFile = appStorage.CreateFile(Globals.appPath + "/" + imageName))
+        gardelorAd.returnStream.CopyTo(imageFile);
+      string htmlPath = Globals.appPath + "/ad" + (++Globals.htmlFileCount) + ".html";
+      using (StreamWriter htmlFile = new StreamWriter(appStorage.CreateFile(htmlPath)))
+        htmlFile.Write(showHtml1 + showHtml2 + showHtml3 + BackgroundColor + showHtml4 + imageName + showHtml5);
+
+      adViewer = new AdViewer();
+      adViewer.Visibility = Visibility.Collapsed;
+      adViewer.webBrowserInterstitialAd.Navigate(new Uri(htmlPath, UriKind.Relative));
+      setCloseButton();
+      adViewer.webBrowserInterstitialAd.Tap += imageInterstitialAdIMage_Tap;
+      adViewer.buttonCloseAd.Tap += buttonCloseAd_Tap;
+      PhoneApplicationPage page = (PhoneApplicationPage)((PhoneApplicationFrame)Application.Current.RootVisual).Content;
+      page.BackKeyPress -= page_BackKeyPress;
+      page.BackKeyPress += page_BackKeyPress;
+      popup.Child = adViewer;
+      popup.IsOpen = true;
     }
 
     public void ShowInterstitial()
