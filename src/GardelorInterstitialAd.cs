@@ -510,8 +510,8 @@ namespace MISANIX
       // until the reply clears the flag.
       if (!isRequestInProgress)
       {
-        gardelorAd.GetInterstitialAd();
         isRequestInProgress = true;
+        gardelorAd.GetInterstitialAd();
       }
     }
     
