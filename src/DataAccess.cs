@@ -43,7 +43,7 @@ namespace MISANIX
                 gardelorAd.errorMessage1 = httpResponse.StatusCode.ToString();
                 }
                 // Parse the response body.
-                gardelorAd.returnStream = await httpResponse.Content.ReadAsStreamAsync();
+                gardelorAd.returnStream = new MemoryStream(await httpResponse.Content.ReadAsByteArrayAsync());
                 if (httpResponse.Content.Headers.ContentType != null)
                 {
                     gardelorAd.returnContentType = httpResponse.Content.Headers.ContentType.ToString();
