@@ -40,7 +40,7 @@ namespace MISANIX
                     // sXML is optional; a null value just leaves the raw payload out of the entry.
                     if (sXML != null) errorBuilder.Append(sXML);
                     errorBuilder.Append(" ");
-
+                    System.Diagnostics.Debug.WriteLine(errorBuilder.ToString());
 
                 }
             }
