@@ -532,7 +532,7 @@ namespace MISANIX
     public void PreloadInterstitial()
     {
       IsolatedStorageFile appStorage = IsolatedStorageFile.GetUserStoreForApplication();
-      string extension = gardelorAd.ContentType.Substring(gardelorAd.ContentType.IndexOf('/') + 1).Split(';')[0].Trim();
+      string extension = gardelorAd.ContentType.Substring(gardelorAd.ContentType.IndexOf('/') + 1).Split(';')[0];
       string imageName = "adImage" + (++Globals.adImageCount) + "." + extension;
       gardelorAd.returnStream.Position = 0;
       using (IsolatedStorageFileStream imageFile = appStorage.CreateFile(Globals.appPath + "/" + imageName))

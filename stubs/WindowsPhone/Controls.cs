@@ -66,14 +66,9 @@ namespace System.Windows.Media.Imaging
 {
     public class BitmapImage : ImageSource
     {
-        /// <summary>The encoded image, kept as it was read; no decoder stands behind it.</summary>
-        public byte[] Bytes { get; private set; }
-
+        /// <summary>Nothing is decoded: no renderer stands behind this stand-in.</summary>
         public void SetSource(Stream streamSource)
         {
-            MemoryStream copy = new MemoryStream();
-            streamSource.CopyTo(copy);
-            Bytes = copy.ToArray();
         }
     }
 }

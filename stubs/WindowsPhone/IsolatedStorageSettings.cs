@@ -38,7 +38,6 @@ namespace System.IO.IsolatedStorage
         public object this[string key]
         {
             get { return values[key]; }
-            set { values[key] = value; }
         }
 
         public void Add(string key, object value)
