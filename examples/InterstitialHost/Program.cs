@@ -51,18 +51,15 @@ class Program
         string line;
         while ((line = Console.ReadLine()) != null && line.Trim() != "quit")
         {
+            string command = line.Trim();
             AdViewer viewer = VisualTreeHelper.GetOpenPopups().Select(popup => popup.Child).OfType<AdViewer>().FirstOrDefault();
-            switch (line.Trim())
+            if ((command == "tap" || command == "close") && viewer == null)
+                command = "no ad";
+            switch (command)
             {
-                case "tap":
-                case "close":
-                    if (viewer == null)
-                        Console.WriteLine("No ad is open.");
-                    else if (line.Trim() == "tap")
-                        viewer.webBrowserInterstitialAd.SimulateTap();
-                    else
-                        viewer.buttonCloseAd.SimulateTap();
-                    break;
+                case "no ad": Console.WriteLine("No ad is open."); break;
+                case "tap": viewer.webBrowserInterstitialAd.SimulateTap(); break;
+                case "close": viewer.buttonCloseAd.SimulateTap(); break;
                 case "back":
                     Console.WriteLine(page.PressBackKey() ? "Back key taken by the ad." : "Back key: the app leaves the page.");
                     break;
