@@ -470,9 +470,11 @@ namespace MISANIX
 
     public void LoadInterstitial()
     {
-      // Subscribes before the request starts so the reply is not missed. gardelorAd_NewAdAvailable
-      // removes this subscription when the reply arrives, so each new ad needs a new call to this
-      // method.
+      // Subscribes before the request starts so the reply is not missed. A subscription left by a
+      // call while the request is pending is removed first, so the reply is handled once.
+      // gardelorAd_NewAdAvailable removes this subscription when the reply arrives, so each new ad
+      // needs a new call to this method.
+      gardelorAd.NewAdAvailable -= new GardelorAd.OnNewAdAvailable(gardelorAd_NewAdAvailable);
       gardelorAd.NewAdAvailable += new GardelorAd.OnNewAdAvailable(gardelorAd_NewAdAvailable);
       gardelorAd.Adspace = _adspace;
       gardelorAd.Pub = _pub;

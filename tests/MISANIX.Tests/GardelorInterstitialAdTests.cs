@@ -124,13 +124,13 @@ namespace MISANIX.Tests
         }
 
         [Fact]
-        public void LoadWhileARequestIsPendingSendsNoSecondRequest()
+        public void LoadWhileARequestIsPendingSendsNoSecondRequestAndRaisesOnce()
         {
             int before = AdRequests().Length;
             ad.LoadInterstitial();
             ad.LoadInterstitial();
             Assert.Equal("new", NextEvent());
-            Assert.Equal("new", NextEvent());
+            Assert.False(events.TryTake(out _, 1000));
             Assert.Equal(before + 1, AdRequests().Length);
         }
 
