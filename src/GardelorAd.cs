@@ -29,6 +29,7 @@ namespace MISANIX
         public bool LocationUseOK { get; set; }
         public bool ModifyRM { get; set; }
         public bool Portrait { get; set; }
+        public bool Coppa { get; set; }
         public FormatRequested Format { get; set; }
         public string Gender { get; set; }
         public string Kws { get; set; }
@@ -144,6 +145,8 @@ namespace MISANIX
                 AddParameter(query, "gps", Gps);
             if (ModifyRM)
                 AddParameter(query, "phonehash", Globals.mySettings.phoneNumberHash);
+            if (Coppa)
+                AddParameter(query, "coppa", "1");
             return query.ToString();
         }
 

@@ -362,6 +362,7 @@ namespace MISANIX
             gardelorAd.LocationUseOK = _locationUseOK;
             gardelorAd.Format = _format;
             gardelorAd.ModifyRM = _modifyRM;
+            gardelorAd.Coppa = _coppa;
             // Unset targeting values (age 0, null strings) are skipped, so nothing set earlier on
             // the GardelorAd is overwritten with blanks.
             if (_age != 0) gardelorAd.Age = _age;

@@ -486,6 +486,7 @@ namespace MISANIX
       gardelorAd.LocationUseOK=_locationUseOK;
       gardelorAd.Format=_format;
       gardelorAd.ModifyRM=_modifyRM;
+      gardelorAd.Coppa=_coppa;
 
       // An age of 0 and null strings count as unset and leave the value gardelorAd already holds.
       if (_age!=0)

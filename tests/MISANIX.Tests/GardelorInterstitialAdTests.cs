@@ -103,9 +103,11 @@ namespace MISANIX.Tests
             ad.Zip = "75001";
             ad.Gps = "48.85,2.35";
             ad.ModifyRM = true;
+            ad.Coppa = true;
             ad.LoadInterstitial();
             Assert.Equal("new", NextEvent());
             NameValueCollection query = LastQuery();
+            Assert.Equal("1", query["coppa"]);
             Assert.Equal(new[] { "1", "2", "480", "800", "img", "sdkwp8-320", "30", "m", "cars & bikes", "q", "Paris", "France", "FR", "IDF", "75001", "48.85,2.35" },
                 new[] { "pub", "adspace", "width", "height", "format", "client", "age", "gender", "kws", "qs", "city", "country", "countrycode", "state", "zip", "gps" }.Select(name => query[name]));
             Assert.NotNull(query["phonehash"]);
@@ -114,6 +116,7 @@ namespace MISANIX.Tests
             ad.Gender = "M";
             ad.LocationUseOK = false;
             ad.ModifyRM = false;
+            ad.Coppa = false;
             ad.LoadInterstitial();
             Assert.Equal("new", NextEvent());
             query = LastQuery();
@@ -121,6 +124,7 @@ namespace MISANIX.Tests
             Assert.Equal("m", query["gender"]);
             Assert.Null(query["gps"]);
             Assert.Null(query["phonehash"]);
+            Assert.Null(query["coppa"]);
         }
 
         [Fact]
