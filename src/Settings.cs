@@ -60,11 +60,14 @@ namespace MISANIX
                     }
                     else
                     {
-                        Random rand = new Random(1650234567);
+                        byte[] randomBytes = new byte[16];
+                        using (RandomNumberGenerator rng = new RNGCryptoServiceProvider())
+                        {
+                            rng.GetBytes(randomBytes);
+                        }
                         SHA256Managed sha256Generator = new SHA256Managed();
-                        // The text form of rand is encoded as big-endian UTF-16 and hashed to 32
-                        // bytes.
-                        Byte[] hashedbyte = sha256Generator.ComputeHash(Encoding.BigEndianUnicode.GetBytes(rand+""));
+                        // 16 random bytes, new on each install, are hashed to 32 bytes.
+                        Byte[] hashedbyte = sha256Generator.ComputeHash(randomBytes);
                         StringBuilder sb = new StringBuilder();
                         foreach (byte b in hashedbyte)
                         {

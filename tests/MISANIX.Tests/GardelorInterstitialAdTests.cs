@@ -9,6 +9,7 @@ using System.IO.IsolatedStorage;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 using System.Web;
@@ -276,6 +277,17 @@ namespace MISANIX.Tests
             Assert.Equal("new", NextEvent());
             Assert.Equal(first["ownid"], LastQuery()["ownid"]);
             Assert.Equal(first["phonehash"], LastQuery()["phonehash"]);
+
+            // A new install starts with no stored settings and gets its own ids.
+            using (IsolatedStorageFile store = IsolatedStorageFile.GetUserStoreForApplication())
+                store.DeleteFile("__ApplicationSettings");
+            typeof(IsolatedStorageSettings).GetField("applicationSettings", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            GardelorInterstitialAd installed = new GardelorInterstitialAd { Pub = 1, Adspace = 2, ModifyRM = true };
+            installed.NewAdAvailable += (sender, e) => events.Add("new");
+            installed.LoadInterstitial();
+            Assert.Equal("new", NextEvent());
+            Assert.NotEqual(first["ownid"], LastQuery()["ownid"]);
+            Assert.NotEqual(first["phonehash"], LastQuery()["phonehash"]);
         }
 
         [Fact]
