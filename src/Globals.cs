@@ -53,8 +53,8 @@ namespace MISANIX
             int versionLoc = MyFullName.IndexOf("Version");
             version = MyFullName.Substring(versionLoc + 8, 14);
             version = MyFullName.Substring(versionLoc + 8, 1) + MyFullName.Substring(versionLoc + 10, 1) + "0";
-            IsolatedStorageFile appStorage = IsolatedStorageFile.GetUserStoreForApplication();
             // Ensures the SDK's isolated storage folder exists before anything writes under it.
+            using (IsolatedStorageFile appStorage = IsolatedStorageFile.GetUserStoreForApplication())
             if ( !appStorage.DirectoryExists(appPath)) appStorage.CreateDirectory(appPath);
            
             
