@@ -44,16 +44,16 @@ namespace MISANIX
     private GardelorAd.FormatRequested _format = GardelorAd.FormatRequested.img;
     public delegate void OnAdAvailable(object sender, EventArgs e);
     /// <summary>
-    /// Each delegate field below is null until its event has a subscriber, so every place that
+    /// Each event below is null until it has a subscriber, so every place that
     /// raises one checks for null first.
     /// </summary>
-    OnAdAvailable newAdAvailableHandler;
+    public event OnAdAvailable NewAdAvailable;
     public delegate void OnAdError(object sender, string ErrorCode, string ErrorDescription);
-    OnAdError adErrorHandler;
+    public event OnAdError AdError;
     public delegate void OnAdClick(object sender, EventArgs e);
-    OnAdClick adClickHandler;
+    public event OnAdClick AdClick;
     public delegate void OnAdClosed(object sender, EventArgs e);
-    OnAdClosed adClosedHandler;
+    public event OnAdClosed AdClosed;
     Popup popup;
     AdViewer adViewer;
     GardelorAd gardelorAd;
@@ -83,126 +83,6 @@ namespace MISANIX
     bool _isRequestInProgress;
 
     public int adCounter = 0;
-
-    public event GardelorInterstitialAd.OnAdAvailable NewAdAvailable
-    {
-      add
-      {
-        // This is a lock-free add. It reads the current list, combines the new handler into it,
-        // and stores the result only if the field still holds the list it read. If another thread
-        // changed the field in between, CompareExchange returns that newer list and the loop tries
-        // again with it.
-        GardelorInterstitialAd.OnAdAvailable onAdAvailable = this.newAdAvailableHandler;
-        GardelorInterstitialAd.OnAdAvailable onAdAvailable2;
-        do
-        {
-          onAdAvailable2 = onAdAvailable;
-          GardelorInterstitialAd.OnAdAvailable value2 = (GardelorInterstitialAd.OnAdAvailable)Delegate.Combine(onAdAvailable2, value);
-          onAdAvailable = Interlocked.CompareExchange<GardelorInterstitialAd.OnAdAvailable>(ref this.newAdAvailableHandler, value2, onAdAvailable2);
-        }
-        while ((object)onAdAvailable != (object)onAdAvailable2);
-      }
-      remove
-      {
-        // The same compare-and-swap loop as in add, but Delegate.Remove takes out the last
-        // matching handler. Removing a handler that was never added leaves the list unchanged.
-        GardelorInterstitialAd.OnAdAvailable onAdAvailable = this.newAdAvailableHandler;
-        GardelorInterstitialAd.OnAdAvailable onAdAvailable2;
-        do
-        {
-          onAdAvailable2 = onAdAvailable;
-          GardelorInterstitialAd.OnAdAvailable value2 = (GardelorInterstitialAd.OnAdAvailable)Delegate.Remove(onAdAvailable2, value);
-          onAdAvailable = Interlocked.CompareExchange<GardelorInterstitialAd.OnAdAvailable>(ref this.newAdAvailableHandler, value2, onAdAvailable2);
-        }
-        while ((object)onAdAvailable != (object)onAdAvailable2);
-      }
-    }
-
-    public event GardelorInterstitialAd.OnAdError AdError
-    {
-      add
-      {
-        // Uses the same retry loop as NewAdAvailable. These handlers also receive the error code
-        // and description that the GardelorAd reported.
-        GardelorInterstitialAd.OnAdError onAdError = this.adErrorHandler;
-        GardelorInterstitialAd.OnAdError onAdError2;
-        do
-        {
-          onAdError2 = onAdError;
-          GardelorInterstitialAd.OnAdError value2 = (GardelorInterstitialAd.OnAdError)Delegate.Combine(onAdError2, value);
-          onAdError = Interlocked.CompareExchange<GardelorInterstitialAd.OnAdError>(ref this.adErrorHandler, value2, onAdError2);
-        }
-        while ((object)onAdError != (object)onAdError2);
-      }
-      remove
-      {
-        GardelorInterstitialAd.OnAdError onAdError = this.adErrorHandler;
-        GardelorInterstitialAd.OnAdError onAdError2;
-        do
-        {
-          onAdError2 = onAdError;
-          GardelorInterstitialAd.OnAdError value2 = (GardelorInterstitialAd.OnAdError)Delegate.Remove(onAdError2, value);
-          onAdError = Interlocked.CompareExchange<GardelorInterstitialAd.OnAdError>(ref this.adErrorHandler, value2, onAdError2);
-        }
-        while ((object)onAdError != (object)onAdError2);
-      }
-    }
-
-    public event GardelorInterstitialAd.OnAdClick AdClick
-    {
-      add
-      {
-        GardelorInterstitialAd.OnAdClick onAdClick = this.adClickHandler;
-        GardelorInterstitialAd.OnAdClick onAdClick2;
-        do
-        {
-          onAdClick2 = onAdClick;
-          GardelorInterstitialAd.OnAdClick value2 = (GardelorInterstitialAd.OnAdClick)Delegate.Combine(onAdClick2, value);
-          onAdClick = Interlocked.CompareExchange<GardelorInterstitialAd.OnAdClick>(ref this.adClickHandler, value2, onAdClick2);
-        }
-        while ((object)onAdClick != (object)onAdClick2);
-      }
-      remove
-      {
-        GardelorInterstitialAd.OnAdClick onAdClick = this.adClickHandler;
-        GardelorInterstitialAd.OnAdClick onAdClick2;
-        do
-        {
-          onAdClick2 = onAdClick;
-          GardelorInterstitialAd.OnAdClick value2 = (GardelorInterstitialAd.OnAdClick)Delegate.Remove(onAdClick2, value);
-          onAdClick = Interlocked.CompareExchange<GardelorInterstitialAd.OnAdClick>(ref this.adClickHandler, value2, onAdClick2);
-        }
-        while ((object)onAdClick != (object)onAdClick2);
-      }
-    }
-
-    public event GardelorInterstitialAd.OnAdClosed AdClosed
-    {
-      add
-      {
-        GardelorInterstitialAd.OnAdClosed onAdClosed = this.adClosedHandler;
-        GardelorInterstitialAd.OnAdClosed onAdClosed2;
-        do
-        {
-          onAdClosed2 = onAdClosed;
-          GardelorInterstitialAd.OnAdClosed value2 = (GardelorInterstitialAd.OnAdClosed)Delegate.Combine(onAdClosed2, value);
-          onAdClosed = Interlocked.CompareExchange<GardelorInterstitialAd.OnAdClosed>(ref this.adClosedHandler, value2, onAdClosed2);
-        }
-        while ((object)onAdClosed != (object)onAdClosed2);
-      }
-      remove
-      {
-        GardelorInterstitialAd.OnAdClosed onAdClosed = this.adClosedHandler;
-        GardelorInterstitialAd.OnAdClosed onAdClosed2;
-        do
-        {
-          onAdClosed2 = onAdClosed;
-          GardelorInterstitialAd.OnAdClosed value2 = (GardelorInterstitialAd.OnAdClosed)Delegate.Remove(onAdClosed2, value);
-          onAdClosed = Interlocked.CompareExchange<GardelorInterstitialAd.OnAdClosed>(ref this.adClosedHandler, value2, onAdClosed2);
-        }
-        while ((object)onAdClosed != (object)onAdClosed2);
-      }
-    }
 
     /// <summary>
     /// Adspace id. This is your adspace id. You can obtain an adspace id from Ralvato when you sign up as a GARDELOR publisher.
@@ -567,8 +447,8 @@ namespace MISANIX
     public void imageInterstitialAdIMage_Tap(object sender, System.Windows.Input.GestureEventArgs e)
     {
       // AdClick is raised with a new object as sender rather than this instance.
-      if (adClickHandler != null)
-        adClickHandler(new object(), new EventArgs());
+      if (AdClick != null)
+        AdClick(new object(), new EventArgs());
       string contentType = gardelorAd.ContentType;
 
       // An empty Uri means the tap raises AdClick but opens nothing and leaves the popup open.
@@ -592,8 +472,8 @@ namespace MISANIX
       // The popup is closed before AdClosed is raised, so handlers already see it closed.
       popup.IsOpen = false;
       EventArgs args = new EventArgs();
-      if (adClosedHandler != null)
-        adClosedHandler(this, args);
+      if (AdClosed != null)
+        AdClosed(this, args);
     }
 
     public void Dispose()
@@ -632,18 +512,18 @@ namespace MISANIX
         // preload happens in that case.
         if (gardelorAd.Status == "error")
         {
-          if (adErrorHandler != null)
-            adErrorHandler(new object(), gardelorAd.ErrorCode, gardelorAd.ErrorDescription);
+          if (AdError != null)
+            AdError(new object(), gardelorAd.ErrorCode, gardelorAd.ErrorDescription);
         }
         else
         {
           // With no NewAdAvailable subscriber, PreloadInterstitial is skipped as well, so the ad
           // is prepared only when someone will be told about it.
-          if (newAdAvailableHandler != null)
+          if (NewAdAvailable != null)
           {
 
             this.PreloadInterstitial();
-            newAdAvailableHandler(new object(), new EventArgs()); 
+            NewAdAvailable(new object(), new EventArgs()); 
           }
 
         }
