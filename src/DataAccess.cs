@@ -59,8 +59,8 @@ namespace MISANIX
                 gardelorAd.errorMessage2 = "Get File Failed";
                 if(exception.Status.ToString() == "Timeout" || exception.Response == null)
                 {
-                    gardelorAd.errorMessage1 = exception.Message.ToString() ;
-                    gardelorAd.errorMessage3 = exception.Status.ToString(); ;
+                    gardelorAd.errorMessage1 = exception.Message;
+                    gardelorAd.errorMessage3 = exception.Status.ToString();
                 }
                 else
                 {
@@ -119,15 +119,15 @@ namespace MISANIX
 
 
                 // Parse the response body.
-                string dummy = await httpResponse.Content.ReadAsStringAsync();
+                await httpResponse.Content.ReadAsStringAsync();
             }
             catch (WebException exception)
             {
                 gardelorAd.errorMessage2 = "Get File Failed";
                 if (exception.Status.ToString() == "Timeout" || exception.Response == null)
                 {
-                    gardelorAd.errorMessage1 = exception.Message.ToString();
-                    gardelorAd.errorMessage3 = exception.Status.ToString(); ;
+                    gardelorAd.errorMessage1 = exception.Message;
+                    gardelorAd.errorMessage3 = exception.Status.ToString();
                 }
                 else
                 {

@@ -19,7 +19,7 @@ namespace MISANIX
         {
             try
             {
-                if ( gardelorAd.Debug == true)
+                if (gardelorAd.Debug)
                 {
                     StringBuilder errorBuilder = new StringBuilder();
 

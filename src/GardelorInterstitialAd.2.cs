@@ -390,7 +390,6 @@ namespace MISANIX
             
             if (AdClick != null) AdClick(new object() , new EventArgs());
 
-            var dummy = gardelorAd.ContentType;
             WebBrowserTask wbt;
 
 

@@ -449,7 +449,6 @@ namespace MISANIX
       // AdClick is raised with a new object as sender rather than this instance.
       if (AdClick != null)
         AdClick(new object(), new EventArgs());
-      string contentType = gardelorAd.ContentType;
 
       // An empty Uri means the tap raises AdClick but opens nothing and leaves the popup open.
       if (gardelorAd.Uri != "")
@@ -471,9 +470,8 @@ namespace MISANIX
     {
       // The popup is closed before AdClosed is raised, so handlers already see it closed.
       popup.IsOpen = false;
-      EventArgs args = new EventArgs();
       if (AdClosed != null)
-        AdClosed(this, args);
+        AdClosed(this, new EventArgs());
     }
 
     public void Dispose()

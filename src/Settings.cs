@@ -76,7 +76,7 @@ namespace MISANIX
                             // characters long.
                             sb.Append(String.Format("{0:X}", b));
                         }
-                        phoneNumberHash = sb+"";
+                        phoneNumberHash = sb.ToString();
                         mySettings.Add(phoneNumberHashName, phoneNumberHash);
                     }
                 
@@ -89,14 +89,14 @@ namespace MISANIX
                     // same way.
                     String data = "";
                     if (ise.Data != null)
-                        data = ise.Data + "";
+                        data = ise.Data.ToString();
                     ErrorLog.PutError("Error processing settings.", ise.Message, data, ise.StackTrace, gardelorAd);
                 }
                 catch (Exception e)
                 {
                     String data = "";
                     if (e.Data != null)
-                        data = e.Data + "";
+                        data = e.Data.ToString();
                     ErrorLog.PutError("Error processing settings.", e.Message, data, e.StackTrace, gardelorAd);
                 }
             }
