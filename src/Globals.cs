@@ -67,7 +67,7 @@ namespace MISANIX
             // The device manufacturer and name are appended to a mobile browser user-agent string,
             // so the server sees the actual handset.
             userAgent = "Mozilla/5.0 (compatible; MSIE 10.0; Windows Phone OS 8.0; Trident/6.0; IEMobile/10.0; ARM; Touch; " + DeviceManufacturer + "; " + DeviceName + ")";
-            // For the example above, client becomes "sdkwp8-320".
+            // For Version=3.2.0.0, client becomes "sdkwp8-320".
             client = "sdkwp8-" + Globals.version;
 
 
