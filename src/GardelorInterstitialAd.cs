@@ -12,7 +12,6 @@ using System.Device.Location;
 using System.IO.IsolatedStorage;
 using System.Net.Http;
 using System.Xml.Linq;
-using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Imaging;
